@@ -1,0 +1,43 @@
+using OBRANOR.Launcher.Application;
+using OBRANOR.Launcher.Diagnostics;
+
+namespace OBRANOR.Launcher.Windows;
+
+/// <summary>
+/// Forwards every diagnostic to the inner sink and also maps each stage onto the smaller set of
+/// progress stages the UI shows.
+/// </summary>
+internal sealed class ProgressLauncherDiagnostics : ILauncherDiagnostics
+{
+    private readonly ILauncherDiagnostics _inner;
+    private readonly Action<LauncherStage> _reportStage;
+
+    public ProgressLauncherDiagnostics(ILauncherDiagnostics inner, Action<LauncherStage> reportStage)
+    {
+        ArgumentNullException.ThrowIfNull(inner);
+        ArgumentNullException.ThrowIfNull(reportStage);
+
+        _inner = inner;
+        _reportStage = reportStage;
+    }
+
+    public void Write(string message) => _inner.Write(message);
+
+    public void ReportStage(LauncherDiagnosticStage diagnosticStage)
+    {
+        _inner.ReportStage(diagnosticStage);
+        // Preparing and Watching both show as Watching, while Verifying, Starting and Running all
+        // show as Verifying. A new diagnostic stage throws here until it is mapped.
+        var stage = diagnosticStage switch
+        {
+            LauncherDiagnosticStage.Preparing or LauncherDiagnosticStage.Watching => LauncherStage.Watching,
+            LauncherDiagnosticStage.Verifying or LauncherDiagnosticStage.Starting or LauncherDiagnosticStage.Running =>
+            LauncherStage.Verifying,
+            _ => throw new ArgumentOutOfRangeException(
+                nameof(diagnosticStage),
+                diagnosticStage,
+                "The launcher diagnostic stage is unknown.")
+        };
+        _reportStage(stage);
+    }
+}
