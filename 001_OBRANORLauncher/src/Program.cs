@@ -52,7 +52,7 @@ internal class Program
                     command.LoginPort,
                     new GameDisplaySettings(
                         ClientCanvas.Choose(PrimaryDisplay.QueryCurrent()),
-                        PlainText: true),
+                        BorderlessFullscreen: true),
                     ClientSignIn.InClientDialog);
 
             Console.WriteLine($"R2 client started (PID {process.ProcessId}); sign in inside the game window.");

@@ -1,0 +1,25 @@
+namespace OBRANOR.Launcher.Diagnostics;
+
+/// <summary>
+/// The latest authorization the launcher API gave for uploading crash reports, held for the
+/// signed-in account.
+/// </summary>
+public static class CrashReportAuthorizationCache
+{
+    private static readonly Lock Gate = new();
+    private static CrashReportAuthorization? _current;
+
+    /// <summary>Replaces the held authorization.</summary>
+    /// <param name="login">The account the token was issued to.</param>
+    /// <param name="token">The upload token.</param>
+    /// <param name="expiresAtUtc">When the token stops being valid.</param>
+    public static void Set(string login, string token, DateTimeOffset expiresAtUtc)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(login);
+        ArgumentException.ThrowIfNullOrWhiteSpace(token);
+        using Lock.Scope scope = Gate.EnterScope();
+        _current = new CrashReportAuthorization(login, token, expiresAtUtc);
+    }
+
+    private sealed record CrashReportAuthorization(string Login, string Token, DateTimeOffset ExpiresAtUtc);
+}
