@@ -26,13 +26,15 @@ internal sealed class ProgressLauncherDiagnostics : ILauncherDiagnostics
     public void ReportStage(LauncherDiagnosticStage diagnosticStage)
     {
         _inner.ReportStage(diagnosticStage);
-        // Preparing and Watching both show as Watching, while Verifying, Starting and Running all
-        // show as Verifying. A new diagnostic stage throws here until it is mapped.
+        // Verifying shows as CheckingClient, Preparing as PreparingConfiguration, Starting as
+        // StartingClient, and Running and Watching both as GameRunning. A new diagnostic stage
+        // throws here until it is mapped.
         var stage = diagnosticStage switch
         {
-            LauncherDiagnosticStage.Preparing or LauncherDiagnosticStage.Watching => LauncherStage.Watching,
-            LauncherDiagnosticStage.Verifying or LauncherDiagnosticStage.Starting or LauncherDiagnosticStage.Running =>
-            LauncherStage.Verifying,
+            LauncherDiagnosticStage.Verifying => LauncherStage.CheckingClient,
+            LauncherDiagnosticStage.Preparing => LauncherStage.PreparingConfiguration,
+            LauncherDiagnosticStage.Starting => LauncherStage.StartingClient,
+            LauncherDiagnosticStage.Running or LauncherDiagnosticStage.Watching => LauncherStage.GameRunning,
             _ => throw new ArgumentOutOfRangeException(
                 nameof(diagnosticStage),
                 diagnosticStage,

@@ -119,12 +119,12 @@ internal static class LauncherUiOutbound
         return error switch
         {
             Authentication.LauncherAccountError.MissingLogin
-                or Authentication.LauncherAccountError.InvalidLogin => "login",
+                or Authentication.LauncherAccountError.LoginInvalid => "login",
             Authentication.LauncherAccountError.MissingEmail
-                or Authentication.LauncherAccountError.InvalidEmail => "email",
+                or Authentication.LauncherAccountError.EmailInvalid => "email",
             Authentication.LauncherAccountError.MissingPassword => "password",
-            Authentication.LauncherAccountError.InvalidCode
-                or Authentication.LauncherAccountError.ExpiredCode => "code",
+            Authentication.LauncherAccountError.CodeInvalid
+                or Authentication.LauncherAccountError.CodeExpired => "code",
             _ => null,
         };
     }

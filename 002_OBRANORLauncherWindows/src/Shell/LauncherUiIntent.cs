@@ -1,4 +1,3 @@
-using OBRANOR.Launcher.Api;
 using OBRANOR.Launcher.Windows;
 
 namespace OBRANOR.Launcher.Windows.Shell;
