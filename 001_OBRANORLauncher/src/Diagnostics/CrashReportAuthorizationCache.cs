@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace OBRANOR.Launcher.Diagnostics;
 
 /// <summary>
@@ -19,6 +21,26 @@ public static class CrashReportAuthorizationCache
         ArgumentException.ThrowIfNullOrWhiteSpace(token);
         using Lock.Scope scope = Gate.EnterScope();
         _current = new CrashReportAuthorization(login, token, expiresAtUtc);
+    }
+
+    /// <summary>Reads the held authorization while it is still valid.</summary>
+    /// <param name="nowUtc">The current time; a token is valid strictly before its expiry.</param>
+    /// <param name="login">The account the token was issued to.</param>
+    /// <param name="token">The upload token.</param>
+    /// <returns>False when none is held or it has expired.</returns>
+    public static bool TryGetCurrent(DateTimeOffset nowUtc, [NotNullWhen(true)] out string? login,
+        [NotNullWhen(true)] out string? token)
+    {
+        using Lock.Scope scope = Gate.EnterScope();
+        if (_current is null || nowUtc >= _current.ExpiresAtUtc)
+        {
+            login = token = null;
+            return false;
+        }
+
+        login = _current.Login;
+        token = _current.Token;
+        return true;
     }
 
     private sealed record CrashReportAuthorization(string Login, string Token, DateTimeOffset ExpiresAtUtc);
