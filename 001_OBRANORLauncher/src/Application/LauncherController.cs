@@ -88,11 +88,11 @@ public sealed class LauncherController
             _lastFailure = null;
         }
 
-        Changed?.Invoke(this, EventArgs.Empty);
         LauncherStage outcome = LauncherStage.Failed;
         string? failure = null;
         try
         {
+            Changed?.Invoke(this, EventArgs.Empty);
             IClientProcessLifetime lifetime = await _gameLaunch
                 .LaunchAsync(clientDirectory, display, signIn, ReportStage, cancellationToken)
                 .ConfigureAwait(false);
