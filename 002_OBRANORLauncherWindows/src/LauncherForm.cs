@@ -463,6 +463,11 @@ internal sealed class LauncherForm : Form
         {
             // The window closed.
         }
+        catch (Exception exception) when (exception is InvalidOperationException or ArgumentException)
+        {
+            // A published endpoint that cannot be used ends the polling; the panel stays offline.
+            _diagnostics.Write($"Launcher status polling stopped ({exception.GetType().Name}): {exception.Message}");
+        }
     }
 
     private async Task RefreshStatusAsync(CancellationToken token)

@@ -217,7 +217,7 @@ internal static class LauncherUiInbound
     }
 
     /// <summary>The declared schema of one message type.</summary>
-    private sealed record Schema(LauncherUiIntentKind Kind, Field[] Fields)
+    private sealed record Schema(LauncherUiIntentKind Kind, params Field[] Fields)
     {
         /// <summary>A payload-less schema: the message carries an empty payload object.</summary>
         public static Schema Command(LauncherUiIntentKind kind) => new(kind, []);
