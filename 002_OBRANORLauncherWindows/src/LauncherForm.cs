@@ -695,7 +695,14 @@ internal sealed class LauncherForm : Form
         }
     }
 
-    private void Post(string message) => _webView.CoreWebView2?.PostWebMessageAsJson(message);
+    private void Post(string message)
+    {
+        // Work that ends after the window closed has no page left to tell.
+        if (!IsDisposed)
+        {
+            _webView.CoreWebView2?.PostWebMessageAsJson(message);
+        }
+    }
 
     /// <summary>The controller may change on any thread; the view is rebuilt on the UI thread.</summary>
     private void OnControllerChanged(object? sender, EventArgs e)
