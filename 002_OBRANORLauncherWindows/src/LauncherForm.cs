@@ -348,12 +348,16 @@ internal sealed class LauncherForm : Form
         await ReadClientAsync(token);
     }
 
-    private static ClientUpdater CreateClientUpdater(HttpClient http, string clientDirectory) => new(
-        new HttpUpdateSource(http, ClientUpdater.ChannelFileName, EmbeddedUpdateTrust.CreateClientVerifier(), UpdateRequestTimeout),
-        EmbeddedUpdateTrust.CreateClientVerifier(),
-        new HighestAcceptedReleaseStore(LauncherPaths.ReleaseRevisionPath),
-        clientDirectory,
-        new ClientDisplayStateProvenance(AppContext.BaseDirectory));
+    private static ClientUpdater CreateClientUpdater(HttpClient http, string clientDirectory)
+    {
+        var verifier = EmbeddedUpdateTrust.CreateClientVerifier();
+        return new ClientUpdater(
+            new HttpUpdateSource(http, ClientUpdater.ChannelFileName, verifier, UpdateRequestTimeout),
+            verifier,
+            new HighestAcceptedReleaseStore(LauncherPaths.ReleaseRevisionPath),
+            clientDirectory,
+            new ClientDisplayStateProvenance(AppContext.BaseDirectory));
+    }
 
     private static bool IsUpdateFault(Exception exception, CancellationToken token) =>
         exception is IOException or InvalidDataException or UnauthorizedAccessException

@@ -191,7 +191,7 @@ public sealed class ClientDisplayProvisioner : IClientDisplayProvisioner
         }
 
         // Without a backup, only an untouched live executable can be recovered.
-        if (!digests.Executable.Equals("301EF12A2CF0AE72E30021E833880AB6878E58039A8509943870DBA0124371BF", StringComparison.OrdinalIgnoreCase))
+        if (!digests.Executable.Equals(NordeDorClientIdentity.StockSha256, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException(
                 $"The client executable is already modified and no '{Path.GetFileName(paths.StockExecutable)}' backup " +
@@ -209,7 +209,7 @@ public sealed class ClientDisplayProvisioner : IClientDisplayProvisioner
     private static bool IsStock(byte[] image) =>
         image.Length == 21041152 &&
         Convert.ToHexString(SHA256.HashData(image))
-            .Equals("301EF12A2CF0AE72E30021E833880AB6878E58039A8509943870DBA0124371BF", StringComparison.OrdinalIgnoreCase);
+            .Equals(NordeDorClientIdentity.StockSha256, StringComparison.OrdinalIgnoreCase);
 
     private static async Task<string> ConvertArchiveAsync(
         string path,

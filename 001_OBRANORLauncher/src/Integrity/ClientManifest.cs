@@ -25,10 +25,10 @@ public sealed class ClientManifest
     /// </summary>
     private static readonly string[] LauncherOwnedFiles =
     [
-        "client-manifest.json",
-        "R2Client.exe.stock-display",
-        "dinput8.dll",
-        "dgVoodoo.conf"
+        Updates.ClientUpdater.ChannelFileName,
+        "R2Client.exe" + Display.ClientDisplayProvisioner.StockExecutableSuffix,
+        NordeDor.ClientDisplayShim.FileName,
+        NordeDor.DgVoodooConfiguration.FileName
     ];
 
     /// <summary>The files the display preparation rewrites after installation.</summary>

@@ -74,7 +74,7 @@ public static class DgVoodooConfiguration
         return string.Join('\n', lines);
     }
 
-    private static bool TryReplace(string line, string property, string value, out string rewritten)
+    internal static bool TryReplace(string line, string property, string value, out string rewritten)
     {
         var hasCarriageReturn = line.EndsWith('\r');
         var content = hasCarriageReturn ? line[..^1] : line;

@@ -119,13 +119,11 @@ public sealed class NordeDorLauncher
         bool found = false;
         for (int index = 0; index < lines.Length; index++)
         {
-            string line = lines[index];
-            int separator = line.IndexOf('=');
-            if (separator < 0 || !line[..separator].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
-                continue;
-
-            lines[index] = line[..(separator + 1)] + " " + value + (line.EndsWith('\r') ? "\r" : string.Empty);
-            found = true;
+            if (DgVoodooConfiguration.TryReplace(lines[index], key, value, out string rewritten))
+            {
+                lines[index] = rewritten;
+                found = true;
+            }
         }
 
         if (found)
