@@ -43,7 +43,7 @@ internal sealed record PublishedDeliveryCheckCommand(
         // name.
         if (values.Count != 0)
         {
-            throw new ArgumentException($"Unknown published delivery argument '{values.Keys.Single()}'.");
+            throw new ArgumentException($"Unknown published delivery argument '{values.Keys.First()}'.");
         }
         return command;
     }

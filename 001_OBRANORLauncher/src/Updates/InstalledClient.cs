@@ -44,7 +44,7 @@ public abstract record InstalledClient
             return new Damaged();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
-            or OperationCanceledException)
+            || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
         {
             diagnostics.Write($"Installed client manifest unreadable type={exception.GetType().Name}.");
             return new Missing();

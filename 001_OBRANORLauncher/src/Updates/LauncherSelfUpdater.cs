@@ -223,6 +223,7 @@ public sealed class LauncherSelfUpdater
     {
         bool restartRequired = false;
         List<(string Backup, string Original)> replaced = [];
+        List<string> added = [];
 
         try
         {
@@ -251,6 +252,10 @@ public sealed class LauncherSelfUpdater
                         // 記下備份，失敗時可以把原檔案放回原位。
                         replaced.Add((backupPath, targetPath));
                     }
+                    else
+                    {
+                        added.Add(targetPath);
+                    }
 
                     File.Move(stagedPath, targetPath, overwrite: true);
                 }
@@ -258,8 +263,8 @@ public sealed class LauncherSelfUpdater
         }
         catch (Exception exception)
         {
-            // 任何推進失敗時，把已取代的檔案回滾，然後重新拋出。
-            FileReplacement.Rollback(replaced, new List<string>(), exception);
+            // 任何推進失敗時，把已取代的檔案回滾、刪除新增的檔案，然後重新拋出。
+            FileReplacement.Rollback(replaced, added, exception);
             throw;
         }
 
