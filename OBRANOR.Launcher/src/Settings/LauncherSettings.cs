@@ -1,124 +1,64 @@
-using System.Globalization;
-
 namespace OBRANOR.Launcher.Settings;
+using System;
 
-/// <summary>
-/// Virtual launcher canvas constants shared by configuration, mapping and runtime validation.
-/// </summary>
-public static class ClientCanvas
+/// <summary>Validated launcher-owned settings.</summary>
+public sealed record LauncherSettings
 {
-    /// <summary>Minimum virtual launcher width.</summary>
-    public const int MinimumWidth = 1024;
-
-    /// <summary>Minimum virtual launcher height.</summary>
-    public const int MinimumHeight = 720;
-
     /// <summary>
-    /// Picks the largest exact integer division of native resolution that still satisfies the
-    /// launcher's logical minimum, keeping pixel-for-pixel scaling onto the whole display.
+    /// Fields back init accessors that repeat the constructor's null checks, keeping every copy
+    /// made with a with-expression non-null.
     /// </summary>
-    public static DisplayResolution Choose(DisplayResolution native)
+    private readonly string _clientDirectory;
+    private readonly string _login;
+    private readonly GameDisplaySettings _display;
+
+    /// <summary>Initializes a validated settings record.</summary>
+    /// <param name="ClientDirectory">The validated client installation directory.</param>
+    /// <param name="Login">The nonempty account name to prefill.</param>
+    /// <param name="Display">Validated OpenR2 graphics settings.</param>
+    public LauncherSettings(String ClientDirectory, String Login, GameDisplaySettings Display)
     {
-        ArgumentNullException.ThrowIfNull(native);
-        // Starting at the largest divisor that keeps the height at or above the minimum returns
-        // the largest exact division first. Example: 3840x2160 gives divisors 3 then 2; 3 yields
-        // 1280x720, which is returned.
-        for (var divisor = native.Height / MinimumHeight; divisor > 1; divisor -= 1)
-        {
-            // Both sides must divide exactly so every virtual pixel maps to a whole block of
-            // native pixels.
-            if (native.Width % divisor == 0 &&
-                native.Height % divisor == 0 &&
-                native.Width / divisor >= MinimumWidth)
-            {
-                return new DisplayResolution(native.Width / divisor, native.Height / divisor);
-            }
-        }
-        // Divisor 1 is never tried; when no divisor above 1 fits, the native resolution is used
-        // unscaled.
-        return native;
-    }
-}
-
-/// <summary>
-/// Closed set of allowed launcher UI scale percentages and pure scaling arithmetic.
-/// </summary>
-public static class ClientUiScale
-{
-    /// <summary>Default, no scaling.</summary>
-    public const int Percent100 = 100;
-    /// <summary>Launcher chrome scaled by one and one half times.</summary>
-    public const int Percent150 = 150;
-    /// <summary>Launcher chrome scaled twice.</summary>
-    public const int Percent200 = 200;
-    /// <summary>Launcher chrome scaled three times.</summary>
-    public const int Percent300 = 300;
-
-    /// <summary>Allowed percentages in ascending order.</summary>
-    public static readonly IReadOnlyList<int> SupportedPercents = [Percent100, Percent150, Percent200, Percent300];
-
-    public static bool IsSupported(int percent) => SupportedPercents.Contains(percent);
-
-    /// <summary>Applies the percentage to a base layout value: round(value * percent / 100).</summary>
-    /// <returns>The scaled value; overflow is a checked failure.</returns>
-    public static int Scale(int value, int percent)
-    {
-        Validate(percent);
-        // The long intermediate keeps the formula arithmetic exact before the checked Int32 result.
-        var scaled = ((long)value * percent) >= 0
-            ? checked(((long)value * percent) + 50L) / 100L
-            : checked(((long)value * percent) - 50L) / 100L;
-        // The long product cannot overflow, but the result can exceed Int32 for large values at
-        // 150 percent or more, which throws OverflowException.
-        return checked((int)scaled);
+        // Only null is rejected; empty or whitespace directory and login strings pass through
+        // unchanged.
+        _clientDirectory = ClientDirectory ?? throw new ArgumentNullException(nameof(ClientDirectory));
+        _login = Login ?? throw new ArgumentNullException(nameof(Login));
+        _display = Display ?? throw new ArgumentNullException(nameof(Display));
     }
 
-    public static void Validate(int percent)
+    /// <summary>The validated client installation directory.</summary>
+    public String ClientDirectory
     {
-        // Only the four listed percentages pass; values in between, such as 125, are rejected.
-        if (!IsSupported(percent))
-        {
-            throw new ArgumentOutOfRangeException(
-                nameof(percent),
-                percent,
-                "The UI scale must be one of: " + string.Join(", ", SupportedPercents) + " percent.");
-        }
-    }
-}
-
-/// <summary>
-/// Display resolution in native display pixels.
-/// </summary>
-/// <param name="Width">Horizontal size, <see cref="MinimumSide"/> through <see cref="MaximumSide"/>.</param>
-/// <param name="Height">Vertical size, <see cref="MinimumSide"/> through <see cref="MaximumSide"/>.</param>
-public sealed record DisplayResolution
-{
-    /// <summary>Smallest accepted side.</summary>
-    public const int MinimumSide = 480;
-
-    /// <summary>Largest accepted side (16K).</summary>
-    public const int MaximumSide = 16_384;
-
-    public DisplayResolution(int width, int height)
-    {
-        // The bounds also apply to results of ClientCanvas.Choose, so a division falling below 480
-        // on either side throws here.
-        if (width is < MinimumSide or > MaximumSide)
-        {
-            throw new ArgumentOutOfRangeException(nameof(width), width, $"Width must be from {MinimumSide} through {MaximumSide}.");
-        }
-        if (height is < MinimumSide or > MaximumSide)
-        {
-            throw new ArgumentOutOfRangeException(nameof(height), height, $"Height must be from {MinimumSide} through {MaximumSide}.");
-        }
-
-        Width = width;
-        Height = height;
+        get => _clientDirectory;
+        // Mirrors the constructor check so a with-expression cannot null out the directory.
+        init => _clientDirectory = value ?? throw new ArgumentNullException(nameof(ClientDirectory));
     }
 
-    public int Width { get; }
-    public int Height { get; }
+    /// <summary>The nonempty account name to prefill.</summary>
+    public String Login
+    {
+        get => _login;
+        // Null throws, but an empty login is still accepted here despite the summary's nonempty
+        // wording.
+        init => _login = value ?? throw new ArgumentNullException(nameof(Login));
+    }
 
-    public override string ToString()
-        => string.Create(CultureInfo.InvariantCulture, $"{Width}x{Height}");
+    /// <summary>Validated OpenR2 graphics settings.</summary>
+    public GameDisplaySettings Display
+    {
+        get => _display;
+        // Keeps Display non-null for callers that read WindowModeValue or Resolution without
+        // checking.
+        init => _display = value ?? throw new ArgumentNullException(nameof(Display));
+    }
+
+    /// <summary>Deconstructs the settings into their components.</summary>
+    /// <param name="ClientDirectory">The client installation directory.</param>
+    /// <param name="Login">The account name.</param>
+    /// <param name="Display">The graphics settings.</param>
+    public void Deconstruct(out String ClientDirectory, out String Login, out GameDisplaySettings Display)
+    {
+        ClientDirectory = this.ClientDirectory;
+        Login = this.Login;
+        Display = this.Display;
+    }
 }
