@@ -1,3 +1,5 @@
+using OBRANOR.Launcher.Updates;
+
 namespace OBRANOR.Launcher.Windows;
 
 /// <summary>
@@ -8,12 +10,12 @@ internal static class LauncherPaths
 {
     public static string SettingsPath
     {
-        get => Path.Combine(AppContext.BaseDirectory, "launcher-settings.json");
+        get => Path.Combine(AppContext.BaseDirectory, LauncherProtectedPaths.SettingsFileName);
     }
 
     public static string ReleaseRevisionPath
     {
-        get => Path.Combine(AppContext.BaseDirectory, "release-revisions.json");
+        get => Path.Combine(AppContext.BaseDirectory, LauncherProtectedPaths.ReleaseRevisionFileName);
     }
 
     public static string WebViewDataDirectory

@@ -36,7 +36,7 @@ internal sealed class NordeDorGameLaunchService : ILauncherGameLaunchService
                 guarded,
                 new DirectoryInfo(AppContext.BaseDirectory),
                 new ClientDisplayProvisioner(AppContext.BaseDirectory),
-                100,
+                ClientUiScale.Percent100,
                 detectedCardName: InstalledVideoCard.DetectWrappedName)
                 .LaunchAsync(
                     clientDirectory,

@@ -21,7 +21,7 @@ internal static class Program
         // The ordinal match makes "published-delivery-check" case-sensitive; any other first
         // argument opens the normal UI.
         if (arguments.Length > 0
-            && string.Equals(arguments[0], "published-delivery-check", StringComparison.Ordinal))
+            && string.Equals(arguments[0], PublishedDeliveryCheckCommand.Name, StringComparison.Ordinal))
         {
             try
             {

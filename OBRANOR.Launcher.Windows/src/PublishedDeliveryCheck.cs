@@ -30,7 +30,7 @@ internal static class PublishedDeliveryCheck
         using var clientHttp = LauncherHttpTransport.CreateClientUpdateClient();
         var clientSource = new HttpUpdateSource(
             clientHttp,
-            "client-manifest.json",
+            ClientUpdater.ChannelFileName,
             EmbeddedUpdateTrust.CreateClientVerifier(),
             TimeSpan.FromSeconds(60));
         var client = await clientSource.ReadReleaseAsync(cancellationToken);
@@ -45,7 +45,7 @@ internal static class PublishedDeliveryCheck
         using var launcherHttp = LauncherHttpTransport.CreateLauncherUpdateClient();
         var launcherSource = new HttpUpdateSource(
             launcherHttp,
-            "launcher-manifest.json",
+            LauncherSelfUpdater.ChannelFileName,
             EmbeddedUpdateTrust.CreateLauncherVerifier(),
             TimeSpan.FromSeconds(60));
         var launcher = await launcherSource.ReadReleaseAsync(cancellationToken);

@@ -9,7 +9,7 @@ public sealed class ClientDisplayStateProvenance : IRewrittenArchiveProvenance
     public ClientDisplayStateProvenance(string launcherDirectory)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(launcherDirectory);
-        _statePath = Path.Combine(launcherDirectory, "display-state.json");
+        _statePath = Path.Combine(launcherDirectory, ClientDisplayState.FileName);
     }
 
     public async Task<string?> SourceSha256Async(

@@ -57,7 +57,7 @@ public static class RfsArchive
             // Offset 42 of a central record holds the local header offset, which shifts whenever
             // an earlier entry is replaced, so every copied record is repointed at its new
             // position.
-            BinaryPrimitives.WriteUInt32LittleEndian(record.AsSpan(4 + 38), localHeaderOffset);
+            BinaryPrimitives.WriteUInt32LittleEndian(record.AsSpan(42), localHeaderOffset);
             centralDirectory.Write(record);
         }
 

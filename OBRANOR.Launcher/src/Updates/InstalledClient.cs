@@ -29,7 +29,7 @@ public abstract record InstalledClient
             // The manifest is verified through the signed envelope, so a tampered or unsigned file
             // surfaces as InvalidDataException and is reported as Damaged, not Installed.
             SignedUpdateRelease release = await verifier
-                .LoadAsync(Path.Combine(clientDirectory, "client-manifest.json"), cancellationToken)
+                .LoadAsync(Path.Combine(clientDirectory, ClientUpdater.ChannelFileName), cancellationToken)
                 .ConfigureAwait(false);
 
             return new Installed(release.Manifest.Version);
