@@ -25,15 +25,15 @@ internal sealed class NordeDorGameLaunchService : ILauncherGameLaunchService
             LauncherDiagnosticPaths.LogDirectory);
         // The same log is shared with the progress reporter, so stages are both written and shown
         // to the window.
-        ProgressLauncherDiagnostics guarded = new(diagnostics, reportStage);
+        ProgressLauncherDiagnostics progressDiagnostics = new(diagnostics, reportStage);
 
         try
         {
             diagnostics.Write("Windows launcher started.");
             IClientProcessLifetime child = await new NordeDorLauncher(
                 new NordeDorClientValidator(),
-                new ClientProcessStarter(guarded, LauncherDiagnosticPaths.DumpDirectory),
-                guarded,
+                new ClientProcessStarter(progressDiagnostics, LauncherDiagnosticPaths.DumpDirectory),
+                progressDiagnostics,
                 new DirectoryInfo(AppContext.BaseDirectory),
                 new ClientDisplayProvisioner(AppContext.BaseDirectory),
                 ClientUiScale.Percent100,

@@ -69,9 +69,6 @@ public sealed class LauncherStatusHttpClient
             throw new InvalidDataException("The launcher status answer is not readable.");
         }
 
-        var name = server.Name.Trim();
-        var players = server.Players;
-        var uptime = TimeSpan.FromSeconds(server.UptimeSeconds);
         var news = new List<LauncherNewsItem>();
         // News items without a title are dropped rather than failing the whole answer, and a
         // missing body becomes an empty string.
@@ -80,9 +77,9 @@ public sealed class LauncherStatusHttpClient
             .Select(item => item with { Title = item.Title.Trim(), Body = item.Body?.Trim() ?? string.Empty }));
         var accountRules = status.AccountRules;
         return new LauncherServerStatus(
-            name,
-            players,
-            uptime,
+            server.Name.Trim(),
+            server.Players,
+            TimeSpan.FromSeconds(server.UptimeSeconds),
             news.AsReadOnly(),
             accountRules is not null && IsUsable(accountRules) ? accountRules : null);
     }
